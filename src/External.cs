@@ -27,8 +27,9 @@ namespace WindowsFormsApplication1
         public External()
         {
             InitializeComponent();
-            // Both workers update text boxes, labels and the progress bar directly from their own
-            // threads. This setting stops WinForms from throwing on those cross-thread calls.
+            // Both workers pass their changes to text boxes, labels and the progress bar to this
+            // window's thread through Invoke, but SendAllRequest still reads textBoxFromFile from
+            // its own thread. This setting stops WinForms from throwing on that cross-thread read.
             CheckForIllegalCrossThreadCalls = false;
             openFileDialog1.DefaultExt = "txt";
             openFileDialog1.Filter = "*.txt|*.txt";
@@ -129,11 +130,12 @@ namespace WindowsFormsApplication1
                     // A reply is used only when byte 0 is nonzero and byte 7 is zero. Any other
                     // reply skips this parameter with no output line, but the progress bar still
                     // advances.
+                    Invoke((MethodInvoker)delegate {
                     if (ParData[7] == 0 && ParData[0] != 0)
                     {
                         // The register value is rebuilt by joining bytes 3 and 4 as hex text and
                         // parsing that text, e.g. 0x12 and 0x34 give "1234" and then 4660.
-                        sResult = ParData[3].ToString("x") + ParData[4].ToString("x");
+                        sResult = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                         iResult = Convert.ToUInt16(sResult, 16);
                         switch (grPar)
                         {
@@ -175,6 +177,7 @@ namespace WindowsFormsApplication1
                     
                     textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                     toolStripProgressBar1.Value += 1;
+                    });
                     IsCancelled();
             }
         }
@@ -210,12 +213,14 @@ namespace WindowsFormsApplication1
         /// </summary>
         private void GetAllData()
         {
+            Invoke((MethodInvoker)delegate {
             toolStripProgressBar1.Visible = true;
             toolStripProgressBar1.Minimum = 0;
             toolStripProgressBar1.Maximum = 200;
             toolStripProgressBar1.Value = toolStripProgressBar1.Minimum;
             label3.Text = "Пожалуйста, ожидайте";
             textBoxOtvet.Text = "";
+            });
             // One port session covers all six groups. It is opened here and closed after the last
             // group.
             mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
@@ -247,16 +252,22 @@ namespace WindowsFormsApplication1
 
             // The count of requests (143) is below the maximum, so the bar is forced to full when
             // reading ends.
+            Invoke((MethodInvoker)delegate {
             toolStripProgressBar1.Value = toolStripProgressBar1.Maximum;
+            });
             mb.Close();
           
+            Invoke((MethodInvoker)delegate {
             label3.Text = "Процесс чтения окончен";
                 button4.Enabled = true;
             toolStripProgressBar1.Visible = false;
             buttonGetAllData.Text = "Считать все данные с инвертора";
+            });
             Thread thread = Thread.CurrentThread;
      
-            // The worker finishes by aborting itself after the UI has been reset.
+            // The worker finishes by aborting itself after the UI has been reset. cancel is reset
+            // first so the next click starts a new read instead of cancelling.
+            cancel = true;
             thread.Abort(); // останавливаем поток  
         }
         /// <summary>
@@ -273,8 +284,8 @@ namespace WindowsFormsApplication1
                 t1.IsBackground = true;
                 t1.Start();
                 buttonGetAllData.Text = "Отменить чтение";
-                // cancel is cleared only after Start, and the worker checks it at once. The first
-                // check may therefore see true if the thread is scheduled before this line.
+                // cancel is cleared only after Start. The worker's first Invoke waits until this
+                // handler returns, so its first check already sees false.
                 cancel = false;
             toolStripProgressBar1.Visible = true;
             }
@@ -363,13 +374,17 @@ namespace WindowsFormsApplication1
             /*Проверяем количество строк*/
             if (textBoxFromFile.Lines.Length != 0)
             {
+                Invoke((MethodInvoker)delegate {
                 textBoxOtvet.Text = "";
+                });
                 byte[] ParData = new byte[8];              
                 for (int i = 0; i < textBoxFromFile.Lines.Length; i++)
                 {
+                    Invoke((MethodInvoker)delegate {
                     toolStripProgressBar1.Minimum = 0;
                     toolStripProgressBar1.Maximum = textBoxFromFile.Lines.Length;                                       
                     toolStripProgressBar1.Value = i;
+                    });
                     IsCancelled1();
                     // A line shorter than two characters ends the whole run at once and marks the
                     // result as an error. Lines after an empty line are never sent.
@@ -427,16 +442,18 @@ namespace WindowsFormsApplication1
                                     mb.Close();
                                     // Byte 0 staying zero means no read-back reply. The line then
                                     // produces no output, but bOk keeps the true set above.
+                                    Invoke((MethodInvoker)delegate {
                                     if (ParData[0] != 0)
                                     {
                                         // The read-back is decoded the same way as in ReadAllFunc
                                         // and shown in the file's own "F<n>=<value>" format.
-                                        sTenp = ParData[3].ToString("x") + ParData[4].ToString("x");
+                                        sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
                                         fTemp /= Convert.ToUInt16(tp.f_tab[Convert.ToInt16(ParNumber)]);
                                         textBoxOtvet.Text = textBoxOtvet.Text + "F" + ParNumber + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
+                                    });
 
                                 }
                                 catch (Exception Ex)
@@ -445,7 +462,9 @@ namespace WindowsFormsApplication1
                                     // on with the next line, but the final message reports an
                                     // error unless a later recognised line succeeds.
                                     bOk = false;
+                                    Invoke((MethodInvoker)delegate {
                                     textBoxOtvet.Text = textBoxOtvet.Text + "Ошибка:" + Environment.NewLine + Ex;
+                                    });
                                 }
                             }
                             else
@@ -491,19 +510,23 @@ namespace WindowsFormsApplication1
                                             IsCancelled1();
 
                                     mb.Close();
+                                    Invoke((MethodInvoker)delegate {
                                     if (ParData[0] != 0)
                                     {
-                                        sTenp = ParData[3].ToString("x") + ParData[4].ToString("x");
+                                        sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
                                         fTemp /= Convert.ToUInt16(tp.a_tab[Convert.ToInt16(adrPar)]);
                                         textBoxOtvet.Text = textBoxOtvet.Text + "A" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
+                                    });
                                 }
                                 catch (Exception Ex)
                                 {
                                     bOk = false;
+                                    Invoke((MethodInvoker)delegate {
                                     textBoxOtvet.Text = textBoxOtvet.Text + "Ошибка:" + Environment.NewLine + Ex;
+                                    });
                                 }
                             }
                             else
@@ -546,19 +569,23 @@ namespace WindowsFormsApplication1
                                     Thread.Sleep(5);
                                     mb.Close();
 
+                                    Invoke((MethodInvoker)delegate {
                                     if (ParData[0] != 0)
                                     {
-                                        sTenp = ParData[3].ToString("x") + ParData[4].ToString("x");
+                                        sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
                                         fTemp /= Convert.ToUInt16(tp.b_tab[Convert.ToInt16(adrPar)]);
                                         textBoxOtvet.Text = textBoxOtvet.Text + "b" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
+                                    });
                                 }
                                 catch (Exception Ex)
                                 {
                                     bOk = false;
+                                    Invoke((MethodInvoker)delegate {
                                     textBoxOtvet.Text = textBoxOtvet.Text + "Ошибка:" + Environment.NewLine + Ex;
+                                    });
                                 }
                             }
                             else
@@ -599,19 +626,23 @@ namespace WindowsFormsApplication1
                                     Thread.Sleep(5);
                                     mb.Close();
 
+                                    Invoke((MethodInvoker)delegate {
                                     if (ParData[0] != 0)
                                     {
-                                        sTenp = ParData[3].ToString("x") + ParData[4].ToString("x");
+                                        sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
                                         fTemp /= Convert.ToUInt16(tp.c_tab[Convert.ToInt16(adrPar)]);
                                         textBoxOtvet.Text = textBoxOtvet.Text + "C" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
+                                    });
                                 }
                                 catch (Exception Ex)
                                 {
                                     bOk = false;
+                                    Invoke((MethodInvoker)delegate {
                                     textBoxOtvet.Text = textBoxOtvet.Text + "Ошибка:" + Environment.NewLine + Ex;
+                                    });
                                 }
                             }
                             else
@@ -652,19 +683,23 @@ namespace WindowsFormsApplication1
                                     Thread.Sleep(5);
                                     mb.Close();
 
+                                    Invoke((MethodInvoker)delegate {
                                     if (ParData[0] != 0)
                                     {
-                                        sTenp = ParData[3].ToString("x") + ParData[4].ToString("x");
+                                        sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
                                         fTemp /= Convert.ToUInt16(tp.h_tab[Convert.ToInt16(adrPar)]);
                                         textBoxOtvet.Text = textBoxOtvet.Text + "H" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
+                                    });
                                 }
                                 catch (Exception Ex)
                                 {
                                     bOk = false;
+                                    Invoke((MethodInvoker)delegate {
                                     textBoxOtvet.Text = textBoxOtvet.Text + "Ошибка:" + Environment.NewLine + Ex;
+                                    });
                                 }
                             }
                             else
@@ -682,7 +717,9 @@ namespace WindowsFormsApplication1
                     }
                 }
                 // The bar shows full at the end even when the loop stopped early at a short line.
+                Invoke((MethodInvoker)delegate {
                 toolStripProgressBar1.Value = toolStripProgressBar1.Maximum;
+                });
             }
             else
             {
@@ -695,9 +732,11 @@ namespace WindowsFormsApplication1
                 thread1.Abort(); // останавливаем поток  
             }
 
+            Invoke((MethodInvoker)delegate {
             toolStripProgressBar1.Visible = false;
             button2.Text = "Начать обработку запросов";
             button4.Enabled = true;
+            });
             if (!bOk)
             {
                 string errStr = "Одно или несколько полей содержат ошибки. Проверте данные запроса.";
@@ -723,9 +762,11 @@ namespace WindowsFormsApplication1
                 button4.Enabled = false;
                 Thread t1 = new Thread(new ThreadStart(SendAllRequest));
                 t1.IsBackground = true;
+                // cancel1 is cleared before Start: with an empty request box the worker checks it
+                // at once, before any Invoke.
+                cancel1 = false;
                 t1.Start();
                 button2.Text = "Отменить обработку";
-                cancel1 = false;
                 toolStripProgressBar1.Visible = true;
             }
             else

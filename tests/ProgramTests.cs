@@ -1,0 +1,32 @@
+using System.Threading;
+using System.Windows.Forms;
+using WindowsFormsApplication1;
+using Xunit;
+
+namespace Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void MainOpensBothWindowsAndEndsWithTheMainOne()
+        {
+            Thread main = new Thread(() => typeof(External).Assembly.EntryPoint.Invoke(null, null));
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            Form external = null, manual = null;
+            for (int i = 0; i < 500 && (external == null || manual == null); i++)
+            {
+                Thread.Sleep(20);
+                foreach (Form f in Application.OpenForms)
+                {
+                    if (f.Text == "Работа с файлом настроек инвертора" && f.Visible) external = f;
+                    if (f.Text == "Ручное управление" && f.Visible) manual = f;
+                }
+            }
+            Assert.NotNull(external);
+            Assert.NotNull(manual);
+            external.Invoke((MethodInvoker)delegate { external.Close(); });
+            Assert.True(main.Join(10000));
+        }
+    }
+}
