@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using WindowsFormsApplication1;
 using Xunit;
@@ -30,6 +31,16 @@ namespace Tests
             return f;
         }
 
+        // Отмечает изменение текста этих элементов не из потока окна
+        static Func<bool> ChangedFromAnotherThread(External f, params string[] controls)
+        {
+            int window = Thread.CurrentThread.ManagedThreadId;
+            bool other = false;
+            foreach (string c in controls)
+                UI.Get<Control>(f, c).TextChanged += delegate { other |= Thread.CurrentThread.ManagedThreadId != window; };
+            return () => other;
+        }
+
         static string[] Lines(External f, string box)
         {
             return UI.Get<TextBox>(f, box).Lines.Where(l => l != "").ToArray();
@@ -56,11 +67,13 @@ namespace Tests
             using (External f = Open())
             {
                 UI.Get<TextBox>(f, "textBoxFromFile").Lines = new[] { "F2=25,6", "A3=7", "b5=300", "C21=1", "H11=65535" };
+                Func<bool> fromWorker = ChangedFromAnotherThread(f, "textBoxOtvet", "button2");
                 UI.Box box = new UI.Box();
                 UI.Click(f, "button2_Click");
                 Assert.Equal("Запись прошла успешно.", box.Text());
                 Assert.Equal(new[] { "F2=" + 25.6, "A3=7", "b5=300", "C21=1", "H11=65535" }, Lines(f, "textBoxOtvet"));
                 Assert.Equal(256, Register(2, 2));
+                Assert.False(fromWorker());
             }
         }
 
@@ -97,6 +110,7 @@ namespace Tests
             using (External f = Open())
             {
                 Label state = UI.Get<Label>(f, "label3");
+                Func<bool> fromWorker = ChangedFromAnotherThread(f, "textBoxOtvet", "label3", "buttonGetAllData");
                 for (int run = 0; run < 2; run++)
                 {
                     state.Text = "";
@@ -110,6 +124,7 @@ namespace Tests
                     Assert.Equal(200, UI.Get<ToolStripProgressBar>(f, "toolStripProgressBar1").Value);
                     Assert.Equal("Считать все данные с инвертора", UI.Get<Button>(f, "buttonGetAllData").Text);
                 }
+                Assert.False(fromWorker());
             }
         }
 
@@ -119,14 +134,11 @@ namespace Tests
             using (External f = Open())
             {
                 TextBox answer = UI.Get<TextBox>(f, "textBoxOtvet");
+                // второе нажатие, как только показаны пять значений
+                answer.TextChanged += delegate { if (Lines(f, "textBoxOtvet").Length == 5) UI.Click(f, "buttonGetAllData_Click"); };
                 UI.Click(f, "buttonGetAllData_Click");
-                Assert.True(UI.Pump(() => answer.Lines.Length > 5));
-                UI.Click(f, "buttonGetAllData_Click");
-                UI.Pump(() => false, 1);
-                int read = answer.Text.Length;
-                UI.Pump(() => false, 1);
-                Assert.Equal(read, answer.Text.Length);
-                Assert.True(answer.Lines.Length < 143);
+                UI.Pump(() => false, 2);
+                Assert.Equal(5, Lines(f, "textBoxOtvet").Length);
                 Assert.Equal("", UI.Get<Label>(f, "label3").Text);
                 Assert.Equal("Считать все данные с инвертора", UI.Get<Button>(f, "buttonGetAllData").Text);
             }
