@@ -12,16 +12,14 @@ namespace Tests
         {
             Thread main = new Thread(() => typeof(External).Assembly.EntryPoint.Invoke(null, null));
             main.SetApartmentState(ApartmentState.STA);
+            main.IsBackground = true;
             main.Start();
             Form external = null, manual = null;
             for (int i = 0; i < 500 && (external == null || manual == null); i++)
             {
                 Thread.Sleep(20);
-                foreach (Form f in Application.OpenForms)
-                {
-                    if (f.Text == "Работа с файлом настроек инвертора" && f.Visible) external = f;
-                    if (f.Text == "Ручное управление" && f.Visible) manual = f;
-                }
+                external = UI.Find(f => f.Text == "Работа с файлом настроек инвертора");
+                manual = UI.Find(f => f.Text == "Ручное управление");
             }
             Assert.NotNull(external);
             Assert.NotNull(manual);

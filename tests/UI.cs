@@ -52,6 +52,18 @@ namespace Tests
             return until();
         }
 
+        // Открытое окно, которое выбирает which, или null; окна могут открываться в других потоках
+        public static Form Find(Func<Form, bool> which)
+        {
+            try
+            {
+                foreach (Form f in Application.OpenForms)
+                    if (which(f) && f.Visible && f.IsHandleCreated) return f;
+            }
+            catch (InvalidOperationException) { }
+            return null;
+        }
+
         // Ждёт с другого потока окно, которое выбирает which, и отвечает на него в его потоке
         static Thread Answer(Func<Form> which, Action<Form> answer)
         {
@@ -60,8 +72,7 @@ namespace Tests
                 for (int i = 0; i < 1500; i++)
                 {
                     Thread.Sleep(20);
-                    Form f = null;
-                    try { f = which(); } catch (InvalidOperationException) { }
+                    Form f = which();
                     if (f != null && f.Visible && f.IsHandleCreated)
                     {
                         f.Invoke((MethodInvoker)delegate { answer(f); });
@@ -80,12 +91,7 @@ namespace Tests
             string text;
             public Box()
             {
-                Answer(() =>
-                {
-                    foreach (Form f in Application.OpenForms)
-                        if (f.GetType().Name == "MessageBoxForm") return f;
-                    return null;
-                }, f =>
+                Answer(() => Find(f => f.GetType().Name == "MessageBoxForm"), f =>
                 {
                     text = Get<string>(f, "msgbox_text");
                     ((Button)f.Controls[0]).PerformClick();
