@@ -65,7 +65,7 @@ namespace Tests
         }
 
         // Ждёт с другого потока окно, которое выбирает which, и отвечает на него в его потоке
-        static Thread Answer(Func<Form> which, Action<Form> answer)
+        static void Answer(Func<Form> which, Action<Form> answer)
         {
             Thread t = new Thread(() =>
             {
@@ -82,7 +82,6 @@ namespace Tests
             });
             t.IsBackground = true;
             t.Start();
-            return t;
         }
 
         // Окно сообщения: нажимает его первую кнопку; Text() отдаёт текст сообщения
