@@ -70,7 +70,7 @@ namespace WindowsFormsApplication1
                     int chet = 0;
                     while ((temp = r1.ReadLine()) != null)
                     {
-                        textBoxFromFile.Text = textBoxFromFile.Text + temp + Environment.NewLine;
+                        textBoxFromFile.Text = textBoxFromFile.Text + (chet > 0 ? Environment.NewLine : "") + temp;
                         chet += 1;
                     }
                     label3.Text = "Всего " + chet + " строк";
@@ -260,6 +260,7 @@ namespace WindowsFormsApplication1
             Invoke((MethodInvoker)delegate {
             label3.Text = "Процесс чтения окончен";
                 button4.Enabled = true;
+                button2.Enabled = true;
             toolStripProgressBar1.Visible = false;
             buttonGetAllData.Text = "Считать все данные с инвертора";
             });
@@ -280,18 +281,19 @@ namespace WindowsFormsApplication1
             if (cancel == true)
             {
                 button4.Enabled = false;
+                button2.Enabled = false;
                 Thread t1 = new Thread(new ThreadStart(GetAllData));
                 t1.IsBackground = true;
+                // cancel is cleared before Start, so the worker's first check already sees false.
+                cancel = false;
                 t1.Start();
                 buttonGetAllData.Text = "Отменить чтение";
-                // cancel is cleared only after Start. The worker's first Invoke waits until this
-                // handler returns, so its first check already sees false.
-                cancel = false;
             toolStripProgressBar1.Visible = true;
             }
             else
             {
                 button4.Enabled = true;
+                button2.Enabled = true;
                 buttonGetAllData.Text = "Считать все данные с инвертора";
                 // Setting cancel makes the worker abort itself at its next check. The port is
                 // closed here because the aborted worker never reaches its own mb.Close.
@@ -401,10 +403,11 @@ namespace WindowsFormsApplication1
                             {
                                 int iTemp = textBoxFromFile.Lines[i].IndexOf('=');//искать позицию =
                                 // The text between the letter and '=' must be a number from 0 to
-                                // 255, because it becomes the register number within the group.
-                                byte ParNumber = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
+                                // 255, because it becomes the register number within the group;
+                                // any other text is an error line through the catch below.
                                 try
                                 {
+                                    byte ParNumber = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                     IsCancelled1();
                                     String sTenp;
                                     // A comma is accepted as the decimal separator by turning it
@@ -481,9 +484,9 @@ namespace WindowsFormsApplication1
                             if (textBoxFromFile.Lines[i].IndexOf('=') != -1)//Если таки есть =
                             {
                                 int iTemp = textBoxFromFile.Lines[i].IndexOf('=');//искать позицию =
-                                byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                 try
                                 {
+                                    byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                     IsCancelled1();
                                     String sTenp;
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
@@ -542,9 +545,9 @@ namespace WindowsFormsApplication1
                             if (textBoxFromFile.Lines[i].IndexOf('=') != -1)//Если таки есть =
                             {
                                 int iTemp = textBoxFromFile.Lines[i].IndexOf('=');//искать позицию =
-                                byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                 try
                                 {
+                                    byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                     String sTenp;
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
                                     else sTenp = textBoxFromFile.Lines[i];
@@ -601,9 +604,9 @@ namespace WindowsFormsApplication1
                             if (textBoxFromFile.Lines[i].IndexOf('=') != -1)//Если таки есть =
                             {
                                 int iTemp = textBoxFromFile.Lines[i].IndexOf('=');//искать позицию =
-                                byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                 try
                                 {
+                                    byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                     String sTenp;
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
                                     else sTenp = textBoxFromFile.Lines[i];
@@ -658,9 +661,9 @@ namespace WindowsFormsApplication1
                             if (textBoxFromFile.Lines[i].IndexOf('=') != -1)//Если таки есть =
                             {
                                 int iTemp = textBoxFromFile.Lines[i].IndexOf('=');//искать позицию =
-                                byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                 try
                                 {
+                                    byte adrPar = Convert.ToByte(textBoxFromFile.Lines[i].Substring(1, iTemp - 1));// берём всё что да = и получаем номер параметра                            
                                     String sTenp;
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
                                     else sTenp = textBoxFromFile.Lines[i];
@@ -723,11 +726,18 @@ namespace WindowsFormsApplication1
             }
             else
             {
-                // With no lines, the thread ends after the message, so the UI reset and cancel1
-                // reset below do not run.
+                // With no lines, the thread ends after the message, so the window and cancel1
+                // are reset here as they are below.
                 IsCancelled1();
                 bOk = false;
+                Invoke((MethodInvoker)delegate {
+                toolStripProgressBar1.Visible = false;
+                button2.Text = "Начать обработку запросов";
+                button4.Enabled = true;
+                buttonGetAllData.Enabled = true;
+                });
                 MessageBox.Show("Текстовое поле запроса не содержит ни одной строки", "MB n-100", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                cancel1 = true;
                 Thread thread1 = Thread.CurrentThread;
                 thread1.Abort(); // останавливаем поток  
             }
@@ -736,6 +746,7 @@ namespace WindowsFormsApplication1
             toolStripProgressBar1.Visible = false;
             button2.Text = "Начать обработку запросов";
             button4.Enabled = true;
+            buttonGetAllData.Enabled = true;
             });
             if (!bOk)
             {
@@ -755,11 +766,12 @@ namespace WindowsFormsApplication1
         }
         private void button2_Click(object sender, EventArgs e)
         {
-            // The factory reset button stays disabled while a worker runs, so the reset write
-            // cannot overlap a worker's port use.
+            // The factory reset button and the other worker's button stay disabled while a worker
+            // runs, so no other request can overlap a worker's port use.
             if (cancel1 )
             {
                 button4.Enabled = false;
+                buttonGetAllData.Enabled = false;
                 Thread t1 = new Thread(new ThreadStart(SendAllRequest));
                 t1.IsBackground = true;
                 // cancel1 is cleared before Start: with an empty request box the worker checks it
@@ -772,6 +784,7 @@ namespace WindowsFormsApplication1
             else
             {
                 button4.Enabled = true;
+                buttonGetAllData.Enabled = true;
                 button2.Text = "Начать обработку запросов";
                 cancel1 = true;
                 toolStripProgressBar1.Visible = false;

@@ -75,7 +75,7 @@ namespace WindowsFormsApplication1
                         break;
                 }
                 // Convert.ToUInt16 throws on empty or non-numeric text and on values above 65535;
-                // the outer empty catch then drops the whole request with no message.
+                // the outer catch then drops the whole request and says so in the status bar.
                 uint PamerNumb = Convert.ToUInt16(this.textBox1.Text);
                 // The parameter number must fit one byte (0..255), otherwise Convert.ToByte
                 // throws.
@@ -179,13 +179,14 @@ namespace WindowsFormsApplication1
             }
             catch
             {
+                this.toolStripStatusLabel1.Text = "Ошибка в полях (c), (d)";
             }
         }
 
         private void textBoxDEC_TextChanged(object sender, EventArgs e)
         {
-            // At most five characters are converted, so values stay within the 0..65535 range; an
-            // empty or longer field clears the hex box.
+            // At most five characters are converted; five digits above 65535 fail TryParse and get
+            // the status message. An empty or longer field clears the hex box.
             if (this.textBoxDEC.TextLength != 0 && this.textBoxDEC.TextLength < 6)
             {
                 foreach (char ch in this.textBoxDEC.Text)
@@ -199,7 +200,7 @@ namespace WindowsFormsApplication1
                         this.toolStripStatusLabel2.Text = "";
                     }
                     else
-                        this.toolStripStatusLabel2.Text = "Ошибка: в поле десятичных чисел вводить можно только цифры";
+                        this.toolStripStatusLabel2.Text = "Ошибка: в поле десятичных чисел вводить можно только цифры, от 0 до 65535";
                 }
             }
             else

@@ -57,6 +57,10 @@ namespace Tests
                 UI.Click(f, "buttonOpen_Click");
                 Assert.Equal(new[] { "F2=10", "A1=5", "H3=1" }, Lines(f, "textBoxFromFile"));
                 Assert.Equal("Всего 3 строк", UI.Get<Label>(f, "label3").Text);
+                // файл как есть идёт в обработку запросов
+                UI.Box box = new UI.Box();
+                UI.Click(f, "button2_Click");
+                Assert.Equal("Запись прошла успешно.", box.Text());
             }
             File.Delete(path);
         }
@@ -70,7 +74,9 @@ namespace Tests
                 Func<bool> fromWorker = ChangedFromAnotherThread(f, "textBoxOtvet", "button2");
                 UI.Box box = new UI.Box();
                 UI.Click(f, "button2_Click");
+                Assert.False(UI.Get<Button>(f, "buttonGetAllData").Enabled);
                 Assert.Equal("Запись прошла успешно.", box.Text());
+                Assert.True(UI.Get<Button>(f, "buttonGetAllData").Enabled);
                 Assert.Equal(new[] { "F2=" + 25.6, "A3=7", "b5=300", "C21=1", "H11=65535" }, Lines(f, "textBoxOtvet"));
                 Assert.Equal(256, Register(2, 2));
                 Assert.False(fromWorker());
@@ -96,6 +102,12 @@ namespace Tests
                 Assert.Equal(error, box.Text());
                 Assert.StartsWith("Ошибка:", UI.Get<TextBox>(f, "textBoxOtvet").Text);
 
+                requests.Lines = new[] { "Fx=5" };
+                box = new UI.Box();
+                UI.Click(f, "button2_Click");
+                Assert.Equal(error, box.Text());
+                Assert.StartsWith("Ошибка:", UI.Get<TextBox>(f, "textBoxOtvet").Text);
+
                 requests.Text = "";
                 box = new UI.Box();
                 UI.Click(f, "button2_Click");
@@ -115,7 +127,9 @@ namespace Tests
                 {
                     state.Text = "";
                     UI.Click(f, "buttonGetAllData_Click");
+                    Assert.False(UI.Get<Button>(f, "button2").Enabled);
                     Assert.True(UI.Pump(() => state.Text == "Процесс чтения окончен"), "run " + run + ": " + state.Text);
+                    Assert.True(UI.Get<Button>(f, "button2").Enabled);
                     string[] lines = Lines(f, "textBoxOtvet");
                     Assert.Equal(143, lines.Length);
                     Assert.Equal("d1=0", lines[0]);

@@ -51,7 +51,7 @@ namespace Tests
                 hex.Text = "ffff";
                 Assert.Equal("65535", dec.Text);
                 dec.Text = "12a";
-                Assert.Equal("Ошибка: в поле десятичных чисел вводить можно только цифры",
+                Assert.Equal("Ошибка: в поле десятичных чисел вводить можно только цифры, от 0 до 65535",
                     UI.Get<ToolStripStatusLabel>(f, "toolStripStatusLabel2").Text);
             }
         }
