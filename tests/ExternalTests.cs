@@ -90,24 +90,29 @@ namespace Tests
             {
                 TextBox requests = UI.Get<TextBox>(f, "textBoxFromFile");
                 string error = "Одно или несколько полей содержат ошибки. Проверте данные запроса.";
+                // следующий запуск - когда предыдущий закончился: его окно сообщения закрыто
+                Func<bool> over = () => UI.Get<bool>(f, "cancel1");
                 requests.Lines = new[] { "F1=10", "H1" };
                 UI.Box box = new UI.Box();
                 UI.Click(f, "button2_Click");
                 Assert.Equal(error, box.Text());
                 Assert.Equal(new[] { "F1=10" }, Lines(f, "textBoxOtvet"));
 
+                UI.Pump(over);
                 requests.Lines = new[] { "F1=abc" };
                 box = new UI.Box();
                 UI.Click(f, "button2_Click");
                 Assert.Equal(error, box.Text());
                 Assert.StartsWith("Ошибка:", UI.Get<TextBox>(f, "textBoxOtvet").Text);
 
+                UI.Pump(over);
                 requests.Lines = new[] { "Fx=5" };
                 box = new UI.Box();
                 UI.Click(f, "button2_Click");
                 Assert.Equal(error, box.Text());
                 Assert.StartsWith("Ошибка:", UI.Get<TextBox>(f, "textBoxOtvet").Text);
 
+                UI.Pump(over);
                 requests.Text = "";
                 box = new UI.Box();
                 UI.Click(f, "button2_Click");
