@@ -98,19 +98,16 @@ namespace Tests
                 Assert.Equal(error, box.Text());
                 Assert.Equal(new[] { "F1=10" }, Lines(f, "textBoxOtvet"));
 
-                UI.Pump(over);
-                requests.Lines = new[] { "F1=abc" };
-                box = new UI.Box();
-                UI.Click(f, "button2_Click");
-                Assert.Equal(error, box.Text());
-                Assert.StartsWith("Ошибка:", UI.Get<TextBox>(f, "textBoxOtvet").Text);
-
-                UI.Pump(over);
-                requests.Lines = new[] { "Fx=5" };
-                box = new UI.Box();
-                UI.Click(f, "button2_Click");
-                Assert.Equal(error, box.Text());
-                Assert.StartsWith("Ошибка:", UI.Get<TextBox>(f, "textBoxOtvet").Text);
+                // неверное значение, неверный номер параметра
+                foreach (string bad in new[] { "F1=abc", "Fx=5" })
+                {
+                    UI.Pump(over);
+                    requests.Lines = new[] { bad };
+                    box = new UI.Box();
+                    UI.Click(f, "button2_Click");
+                    Assert.Equal(error, box.Text());
+                    Assert.StartsWith("Ошибка:", UI.Get<TextBox>(f, "textBoxOtvet").Text);
+                }
 
                 UI.Pump(over);
                 requests.Text = "";
