@@ -12,17 +12,17 @@ namespace WindowsFormsApplication1
         {
             this.InitializeComponent();
             this.comboBox2.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.comboBox2.Items.Add((object)"03-Чтение");
-            this.comboBox2.Items.Add((object)"06-Запись");
+            this.comboBox2.Items.Add("03-Чтение");
+            this.comboBox2.Items.Add("06-Запись");
             this.comboBox2.SelectedIndex = -1;
             this.comboBoxGrPar.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.comboBoxGrPar.Items.Add((object)"0 - 0x00");
-            this.comboBoxGrPar.Items.Add((object)"d - 0x01");
-            this.comboBoxGrPar.Items.Add((object)"F - 0x02");
-            this.comboBoxGrPar.Items.Add((object)"A - 0x03");
-            this.comboBoxGrPar.Items.Add((object)"b - 0x04");
-            this.comboBoxGrPar.Items.Add((object)"C - 0x05");
-            this.comboBoxGrPar.Items.Add((object)"H - 0x06");
+            this.comboBoxGrPar.Items.Add("0 - 0x00");
+            this.comboBoxGrPar.Items.Add("d - 0x01");
+            this.comboBoxGrPar.Items.Add("F - 0x02");
+            this.comboBoxGrPar.Items.Add("A - 0x03");
+            this.comboBoxGrPar.Items.Add("b - 0x04");
+            this.comboBoxGrPar.Items.Add("C - 0x05");
+            this.comboBoxGrPar.Items.Add("H - 0x06");
             this.comboBox2.SelectedIndex = -1;
         }
 
@@ -34,14 +34,14 @@ namespace WindowsFormsApplication1
                 // from zeros.
                 byte[] MassAnsw = new byte[8];
                 // Command stays 0 when no command is chosen, and neither send branch runs.
-                byte Command = (byte)0;
+                byte Command = 0;
                 switch (this.comboBox2.SelectedIndex)
                 {
                     case 0:
-                        Command = (byte)3;
+                        Command = 3;
                         break;
                     case 1:
-                        Command = (byte)6;
+                        Command = 6;
                         break;
                 }
                 // The group index maps straight to the group byte; with no group selected it stays
@@ -50,28 +50,28 @@ namespace WindowsFormsApplication1
                 switch (this.comboBoxGrPar.SelectedIndex)
                 {
                     case 0:
-                        Adres = (byte)0;
+                        Adres = 0;
                         break;
                     case 1:
-                        Adres = (byte)1;
+                        Adres = 1;
                         break;
                     case 2:
-                        Adres = (byte)2;
+                        Adres = 2;
                         break;
                     case 3:
-                        Adres = (byte)3;
+                        Adres = 3;
                         break;
                     case 4:
-                        Adres = (byte)4;
+                        Adres = 4;
                         break;
                     case 5:
-                        Adres = (byte)5;
+                        Adres = 5;
                         break;
                     case 6:
-                        Adres = (byte)6;
+                        Adres = 6;
                         break;
                     case 7:
-                        Adres = (byte)7;
+                        Adres = 7;
                         break;
                 }
                 // Convert.ToUInt16 throws on empty or non-numeric text and on values above 65535;
@@ -90,7 +90,7 @@ namespace WindowsFormsApplication1
                 // The request is shown in hexadecimal without padding before any sending, so it
                 // appears even if sending fails.
                 this.textBoxZapros.Text = SharedSettings.adres.ToString("x") + " " + Command.ToString("x") + " " + Adres.ToString("x") + " " + PaNumb.ToString("x") + " " + Data.ToString("x");
-                if (Command == (byte)3 && Command != (byte)0)
+                if (Command == 3)
                 {
                     try
                     {
@@ -105,7 +105,7 @@ namespace WindowsFormsApplication1
                             // A nonzero first reply byte is taken as a reply having arrived;
                             // setting the index to 2 lets the loop's increment end it, so at most
                             // three attempts are made.
-                            if (Convert.ToInt16(MassAnsw[0]) != 0)
+                            if (MassAnsw[0] != 0)
                             {
                                 index = 2;
                             }
@@ -122,7 +122,7 @@ namespace WindowsFormsApplication1
                         this.toolStripStatusLabel1.Text = this.mb.modbusStatus + "   [ " + ex + " ]";
                     }
                 }
-                if (Command == (byte)6 && Command != (byte)0)
+                if (Command == 6)
                 {
                     try
                     {
@@ -132,7 +132,7 @@ namespace WindowsFormsApplication1
                             this.mb.SendCom6(SharedSettings.adres, Command, Adres, PaNumb, Data, ref MassAnsw);
                             this.toolStripStatusLabel1.Text = this.mb.modbusStatus;
                             this.mb.Close();
-                            if (Convert.ToInt16(MassAnsw[0]) != 0)
+                            if (MassAnsw[0] != 0)
                             {
                                 index = 2;
                             }
@@ -152,7 +152,7 @@ namespace WindowsFormsApplication1
                 // MassAnsw[7] tells the two reply layouts apart: when it is 0 the value sits in
                 // bytes 3..4 and five bytes are shown, otherwise it sits in bytes 4..5 and six
                 // bytes are shown.
-                if ((int)MassAnsw[7] == 0)
+                if (MassAnsw[7] == 0)
                 {
                     for (int index = 0; index < MassAnsw.Length - 3; ++index)
                         this.textBoxOtvet.Text = this.textBoxOtvet.Text + "[" + MassAnsw[index].ToString("x") + "]";
@@ -162,7 +162,7 @@ namespace WindowsFormsApplication1
                     for (int index = 0; index < MassAnsw.Length - 2; ++index)
                         this.textBoxOtvet.Text = this.textBoxOtvet.Text + "[" + MassAnsw[index].ToString("x") + "]";
                 }
-                if ((int)MassAnsw[7] == 0)
+                if (MassAnsw[7] == 0)
                 {
                     // The two bytes are joined high byte first, e.g. 0x01 and 0x2C give "012c",
                     // which is 300.
