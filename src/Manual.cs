@@ -76,17 +76,10 @@ namespace WindowsFormsApplication1
                 }
                 // Convert.ToUInt16 throws on empty or non-numeric text and on values above 65535;
                 // the outer catch then drops the whole request and says so in the status bar.
-                uint PamerNumb = Convert.ToUInt16(this.textBox1.Text);
                 // The parameter number must fit one byte (0..255), otherwise Convert.ToByte
                 // throws.
-                byte PaNumb = Convert.ToByte(PamerNumb);
+                byte PaNumb = Convert.ToByte(Convert.ToUInt16(this.textBox1.Text));
                 ushort Data = Convert.ToUInt16(this.textBox2.Text);
-                // Data is split high byte first: 1000 (0x03E8) becomes 0x03, 0xE8.
-                byte[] MassInput = new byte[2]
-                {
-          (byte) (Data >> 8),
-          (byte) Data
-                };
                 // The request is shown in hexadecimal without padding before any sending, so it
                 // appears even if sending fails.
                 this.textBoxZapros.Text = SharedSettings.adres.ToString("x") + " " + Command.ToString("x") + " " + Adres.ToString("x") + " " + PaNumb.ToString("x") + " " + Data.ToString("x");
@@ -167,14 +160,12 @@ namespace WindowsFormsApplication1
                     // The two bytes are joined high byte first, e.g. 0x01 and 0x2C give "012c",
                     // which is 300.
                     string s = MassAnsw[3].ToString("x2") + MassAnsw[4].ToString("x2");
-                    int int32 = Convert.ToUInt16(s, 16);
-                    this.textBoxOtvetPar.Text = Convert.ToString(int32);
+                    this.textBoxOtvetPar.Text = Convert.ToString(Convert.ToUInt16(s, 16));
                 }
                 else
                 {
                     string s = MassAnsw[4].ToString("x2") + MassAnsw[5].ToString("x2");
-                    int int32 = Convert.ToUInt16(s, 16);
-                    this.textBoxOtvetPar.Text = Convert.ToString(int32);
+                    this.textBoxOtvetPar.Text = Convert.ToString(Convert.ToUInt16(s, 16));
                 }
             }
             catch
@@ -214,8 +205,7 @@ namespace WindowsFormsApplication1
             {
                 try
                 {
-                    int int32 = Convert.ToUInt16(this.textBoxHEX.Text, 16);
-                    this.textBoxDEC.Text = Convert.ToString(int32);
+                    this.textBoxDEC.Text = Convert.ToString(Convert.ToUInt16(this.textBoxHEX.Text, 16));
                 }
                 catch
                 {
