@@ -46,43 +46,43 @@ namespace WindowsFormsApplication1
                 }
                 // The group index maps straight to the group byte; with no group selected it stays
                 // 0.
-                byte Adres = 0;
+                byte GrPar = 0;
                 switch (this.comboBoxGrPar.SelectedIndex)
                 {
                     case 0:
-                        Adres = 0;
+                        GrPar = 0;
                         break;
                     case 1:
-                        Adres = 1;
+                        GrPar = 1;
                         break;
                     case 2:
-                        Adres = 2;
+                        GrPar = 2;
                         break;
                     case 3:
-                        Adres = 3;
+                        GrPar = 3;
                         break;
                     case 4:
-                        Adres = 4;
+                        GrPar = 4;
                         break;
                     case 5:
-                        Adres = 5;
+                        GrPar = 5;
                         break;
                     case 6:
-                        Adres = 6;
+                        GrPar = 6;
                         break;
                     case 7:
-                        Adres = 7;
+                        GrPar = 7;
                         break;
                 }
                 // Convert.ToUInt16 throws on empty or non-numeric text and on values above 65535;
                 // the outer catch then drops the whole request and says so in the status bar.
                 // The parameter number must fit one byte (0..255), otherwise Convert.ToByte
                 // throws.
-                byte PaNumb = Convert.ToByte(Convert.ToUInt16(this.textBox1.Text));
+                byte ParNumber = Convert.ToByte(Convert.ToUInt16(this.textBox1.Text));
                 ushort Data = Convert.ToUInt16(this.textBox2.Text);
                 // The request is shown in hexadecimal without padding before any sending, so it
                 // appears even if sending fails.
-                this.textBoxZapros.Text = SharedSettings.adres.ToString("x") + " " + Command.ToString("x") + " " + Adres.ToString("x") + " " + PaNumb.ToString("x") + " " + Data.ToString("x");
+                this.textBoxZapros.Text = SharedSettings.adres.ToString("x") + " " + Command.ToString("x") + " " + GrPar.ToString("x") + " " + ParNumber.ToString("x") + " " + Data.ToString("x");
                 if (Command == 3)
                 {
                     try
@@ -92,7 +92,7 @@ namespace WindowsFormsApplication1
                             // The port is opened and closed on every attempt, so each retry starts
                             // from a freshly opened port.
                             this.mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
-                            this.mb.SendCom3(SharedSettings.adres, Command, Adres, PaNumb, Data, ref MassAnsw);
+                            this.mb.SendCom3(SharedSettings.adres, Command, GrPar, ParNumber, Data, ref MassAnsw);
                             this.toolStripStatusLabel1.Text = this.mb.modbusStatus;
                             this.mb.Close();
                             // A nonzero first reply byte is taken as a reply having arrived;
@@ -122,7 +122,7 @@ namespace WindowsFormsApplication1
                         for (int index = 0; index < 3; ++index)
                         {
                             this.mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
-                            this.mb.SendCom6(SharedSettings.adres, Command, Adres, PaNumb, Data, ref MassAnsw);
+                            this.mb.SendCom6(SharedSettings.adres, Command, GrPar, ParNumber, Data, ref MassAnsw);
                             this.toolStripStatusLabel1.Text = this.mb.modbusStatus;
                             this.mb.Close();
                             if (MassAnsw[0] != 0)
