@@ -126,7 +126,7 @@ namespace WindowsFormsApplication1
                     // cancel button stops the read within one request.
                     IsCancelled();
                     ParNumber = Convert.ToByte(j);
-                    mb.SendCom3(SharedSettings.adres, Convert.ToByte(3), grPar, ParNumber, 1, ref ParData);
+                    mb.SendCom3(SharedSettings.adres, 3, grPar, ParNumber, 1, ref ParData);
                     // A reply is used only when byte 0 is nonzero and byte 7 is zero. Any other
                     // reply skips this parameter with no output line, but the progress bar still
                     // advances.
@@ -143,32 +143,32 @@ namespace WindowsFormsApplication1
                                     // The raw value is divided by the group's scale entry for this
                                     // parameter number, e.g. raw 100 with entry 10 gives 10. The
                                     // tables are indexed from 1, matching j.
-                                    iResult /= Convert.ToUInt16(tp.d_tab[j]);
+                                    iResult /= tp.d_tab[j];
                                     textBoxOtvet.Text = textBoxOtvet.Text+"d"+j+"="+ Convert.ToString(iResult) + 
                                         Environment.NewLine;
                                 break;
                             case 2: 
-                                iResult /= Convert.ToUInt16(tp.f_tab[j]);
+                                iResult /= tp.f_tab[j];
                                 textBoxOtvet.Text = textBoxOtvet.Text+"F"+j+"="+ Convert.ToString(iResult) + 
                                     Environment.NewLine;
                                 break;
                             case 3:
-                                iResult /= Convert.ToUInt16(tp.a_tab[j]);
+                                iResult /= tp.a_tab[j];
                                 textBoxOtvet.Text = textBoxOtvet.Text+"A"+j+"="+ Convert.ToString(iResult) + 
                                     Environment.NewLine;
                                 break;
                             case 4:
-                                iResult /= Convert.ToUInt16(tp.b_tab[j]);
+                                iResult /= tp.b_tab[j];
                                 textBoxOtvet.Text = textBoxOtvet.Text+"b"+j+"="+ Convert.ToString(iResult) + 
                                     Environment.NewLine;
                                 break;
                             case 5:
-                                iResult /= Convert.ToUInt16(tp.c_tab[j]);
+                                iResult /= tp.c_tab[j];
                                 textBoxOtvet.Text = textBoxOtvet.Text+"C"+j+"="+ Convert.ToString(iResult) + 
                                     Environment.NewLine;
                                 break;
                             case 6:
-                                iResult /= Convert.ToUInt16(tp.h_tab[j]);
+                                iResult /= tp.h_tab[j];
                                 textBoxOtvet.Text = textBoxOtvet.Text + "H" + j + "=" + Convert.ToString(iResult) +
                                     Environment.NewLine;
                                 break;
@@ -418,7 +418,7 @@ namespace WindowsFormsApplication1
                                     Double fTemp = Convert.ToDouble(sTenp.Substring(iTemp + 1, sTenp.Length - iTemp - 1), CultureInfo.InvariantCulture);
                                     // The user value is multiplied by the table scale to get the
                                     // raw register value, e.g. 10 with scale 10 gives 100.
-                                    fTemp *= Convert.ToUInt16(tp.f_tab[Convert.ToInt16(ParNumber)]);
+                                    fTemp *= tp.f_tab[ParNumber];
                                     // Convert.ToUInt16 rounds the double to the nearest integer
                                     // and throws OverflowException outside 0..65535. The catch
                                     // below turns that into an error line for this entry.
@@ -440,7 +440,7 @@ namespace WindowsFormsApplication1
                                         ParData[j] = 0;
                                     }
                                     /*Попробовать прочитать тот-же ParNumber*/
-                                    mb.SendCom3(SharedSettings.adres, 3, Convert.ToByte(2), ParNumber, 1, ref ParData);
+                                    mb.SendCom3(SharedSettings.adres, 3, 2, ParNumber, 1, ref ParData);
                                     Thread.Sleep(5);
                                     mb.Close();
                                     // Byte 0 staying zero means no read-back reply. The line then
@@ -452,7 +452,7 @@ namespace WindowsFormsApplication1
                                         // and shown in the file's own "F<n>=<value>" format.
                                         sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
-                                        fTemp /= Convert.ToUInt16(tp.f_tab[Convert.ToInt16(ParNumber)]);
+                                        fTemp /= tp.f_tab[ParNumber];
                                         textBoxOtvet.Text = textBoxOtvet.Text + "F" + ParNumber + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
@@ -492,7 +492,7 @@ namespace WindowsFormsApplication1
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
                                     else sTenp = textBoxFromFile.Lines[i];
                                     Double fTemp = Convert.ToDouble(sTenp.Substring(iTemp + 1, sTenp.Length - iTemp - 1), CultureInfo.InvariantCulture);
-                                    fTemp *= Convert.ToUInt16(tp.a_tab[Convert.ToInt16(adrPar)]);
+                                    fTemp *= tp.a_tab[adrPar];
                                     UInt16 ParValue = Convert.ToUInt16(fTemp);
 
                                     mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
@@ -507,7 +507,7 @@ namespace WindowsFormsApplication1
                                         ParData[j] = 0;
                                     }
                                     /*Попробовать прочитать тот-же ParNumber*/
-                                    mb.SendCom3(SharedSettings.adres, 3, Convert.ToByte(3), adrPar, 1, ref ParData);
+                                    mb.SendCom3(SharedSettings.adres, 3, 3, adrPar, 1, ref ParData);
                                             IsCancelled1();
                                     Thread.Sleep(5);
                                             IsCancelled1();
@@ -518,7 +518,7 @@ namespace WindowsFormsApplication1
                                     {
                                         sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
-                                        fTemp /= Convert.ToUInt16(tp.a_tab[Convert.ToInt16(adrPar)]);
+                                        fTemp /= tp.a_tab[adrPar];
                                         textBoxOtvet.Text = textBoxOtvet.Text + "A" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
@@ -552,7 +552,7 @@ namespace WindowsFormsApplication1
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
                                     else sTenp = textBoxFromFile.Lines[i];
                                     Double fTemp = Convert.ToDouble(sTenp.Substring(iTemp + 1, sTenp.Length - iTemp - 1), CultureInfo.InvariantCulture);
-                                    fTemp *= Convert.ToUInt16(tp.b_tab[Convert.ToInt16(adrPar)]);
+                                    fTemp *= tp.b_tab[adrPar];
                                     UInt16 ParValue = Convert.ToUInt16(fTemp);
 
                                     mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
@@ -567,7 +567,7 @@ namespace WindowsFormsApplication1
                                         ParData[j] = 0;
                                     }
                                     /*Попробовать прочитать тот-же ParNumber*/
-                                    mb.SendCom3(SharedSettings.adres, 3, Convert.ToByte(4), adrPar, 1, ref ParData);
+                                    mb.SendCom3(SharedSettings.adres, 3, 4, adrPar, 1, ref ParData);
                                             IsCancelled1();
                                     Thread.Sleep(5);
                                     mb.Close();
@@ -577,7 +577,7 @@ namespace WindowsFormsApplication1
                                     {
                                         sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
-                                        fTemp /= Convert.ToUInt16(tp.b_tab[Convert.ToInt16(adrPar)]);
+                                        fTemp /= tp.b_tab[adrPar];
                                         textBoxOtvet.Text = textBoxOtvet.Text + "b" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
@@ -611,7 +611,7 @@ namespace WindowsFormsApplication1
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
                                     else sTenp = textBoxFromFile.Lines[i];
                                     Double fTemp = Convert.ToDouble(sTenp.Substring(iTemp + 1, sTenp.Length - iTemp - 1), CultureInfo.InvariantCulture);
-                                    fTemp *= Convert.ToUInt16(tp.c_tab[Convert.ToInt16(adrPar)]);
+                                    fTemp *= tp.c_tab[adrPar];
                                     UInt16 ParValue = Convert.ToUInt16(fTemp);
 
                                     mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
@@ -625,7 +625,7 @@ namespace WindowsFormsApplication1
                                         ParData[j] = 0;
                                     }
                                     /*Попробовать прочитать тот-же ParNumber*/
-                                    mb.SendCom3(SharedSettings.adres, 3, Convert.ToByte(5), adrPar, 1, ref ParData);
+                                    mb.SendCom3(SharedSettings.adres, 3, 5, adrPar, 1, ref ParData);
                                     Thread.Sleep(5);
                                     mb.Close();
 
@@ -634,7 +634,7 @@ namespace WindowsFormsApplication1
                                     {
                                         sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
-                                        fTemp /= Convert.ToUInt16(tp.c_tab[Convert.ToInt16(adrPar)]);
+                                        fTemp /= tp.c_tab[adrPar];
                                         textBoxOtvet.Text = textBoxOtvet.Text + "C" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
@@ -668,7 +668,7 @@ namespace WindowsFormsApplication1
                                     if (textBoxFromFile.Lines[i].IndexOf(',') != -1) sTenp = textBoxFromFile.Lines[i].Replace(",", ".");
                                     else sTenp = textBoxFromFile.Lines[i];
                                     Double fTemp = Convert.ToDouble(sTenp.Substring(iTemp + 1, sTenp.Length - iTemp - 1), CultureInfo.InvariantCulture);
-                                    fTemp *= Convert.ToUInt16(tp.h_tab[Convert.ToInt16(adrPar)]);
+                                    fTemp *= tp.h_tab[adrPar];
                                     UInt16 ParValue = Convert.ToUInt16(fTemp);
 
                                     mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
@@ -682,7 +682,7 @@ namespace WindowsFormsApplication1
                                         ParData[j] = 0;
                                     }
                                     /*Попробовать прочитать тот-же ParNumber*/
-                                    mb.SendCom3(SharedSettings.adres, 3, Convert.ToByte(6), adrPar, 1, ref ParData);
+                                    mb.SendCom3(SharedSettings.adres, 3, 6, adrPar, 1, ref ParData);
                                     Thread.Sleep(5);
                                     mb.Close();
 
@@ -691,7 +691,7 @@ namespace WindowsFormsApplication1
                                     {
                                         sTenp = ParData[3].ToString("x2") + ParData[4].ToString("x2");
                                         fTemp = Convert.ToUInt16(sTenp, 16);
-                                        fTemp /= Convert.ToUInt16(tp.h_tab[Convert.ToInt16(adrPar)]);
+                                        fTemp /= tp.h_tab[adrPar];
                                         textBoxOtvet.Text = textBoxOtvet.Text + "H" + adrPar + "=" + Convert.ToString(fTemp) + Environment.NewLine;
                                         textBoxOtvet.SelectionStart = textBoxOtvet.Text.Length;
                                     }
@@ -817,12 +817,12 @@ namespace WindowsFormsApplication1
                 for (int i = 0; i < 5; i++)
                 {
                     mb.Open(SharedSettings.PortNo, SharedSettings.RtsEnabled);
-                    mb.SendCom6(SharedSettings.adres, Convert.ToByte(6), 4, Convert.ToByte(12), 1, ref ParData);
+                    mb.SendCom6(SharedSettings.adres, 6, 4, 12, 1, ref ParData);
                     toolStripStatusLabel1.Text = mb.modbusStatus;
                     mb.Close();
                     // A nonzero byte 0 means the drive replied. Setting i to 4 makes the loop
                     // increment end it after this pass.
-                    if (Convert.ToInt16(ParData[0]) != 0)
+                    if (ParData[0] != 0)
                     {
                         i = 4;
                     }
